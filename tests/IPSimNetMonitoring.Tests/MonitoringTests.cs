@@ -28,20 +28,20 @@ namespace IPSimMonitoring.Tests
                 "Wireshark-SequenceOff", options.ToString (), "Wireshark-ChecksumOff", options.ToString ());
         }
 
-        void StartNetworks1And3 ()
+        void StartNetworks1And3 (bool options)
         {
-            OpenMonitoring ("SimSocketMonitoringServer.exe", "wireshark", true);
+            OpenMonitoring ("SimSocketMonitoringServer.exe", "wireshark", options);
             Find<Button> ("btnRun1").PerformClick ();
             Find<Button> ("btnRun3").PerformClick ();
-            WaitFor (() => Find<Label> ("lblStatus1").Text == InProgress && Find<Label> ("lblStatus3").Text == InProgress);
+            WaitFor (() => Find<Label> ("lblStatus1").Text == InProgress && Find<Label> ("lblStatus3").Text == InProgress
+                && Wiresharks ().Count == 2 && Servers ().Length == 2);
         }
 
         // the running fake Wiresharks: their pid and arguments
         Dictionary<int, String> Wiresharks ()
         {
-            return (File.Exists (Log) ? File.ReadAllLines (Log) : new String [0])
-                .ToDictionary (l => int.Parse (l.Split (' ')[0]), l => l.Substring (l.IndexOf (' ') + 1))
-                .Where (w => Running (w.Key)).ToDictionary (w => w.Key, w => w.Value);
+            return (File.Exists (Log) ? File.ReadAllLines (Log) : new String [0]).Select (l => l.Split (new [] { ' ' }, 2))
+                .Where (w => Running (int.Parse (w[0]))).ToDictionary (w => int.Parse (w[0]), w => w[1]);
         }
 
         int Wireshark (int network)
@@ -78,11 +78,7 @@ namespace IPSimMonitoring.Tests
         [InlineData (false, "")]
         public void Start_RunsTheServerAndWiresharkOfEachNetwork (bool options, String optionArguments)
         {
-            OpenMonitoring ("SimSocketMonitoringServer.exe", "wireshark", options);
-            Find<Button> ("btnRun1").PerformClick ();
-            Find<Button> ("btnRun3").PerformClick ();
-            WaitFor (() => Find<Label> ("lblStatus1").Text == InProgress && Find<Label> ("lblStatus3").Text == InProgress
-                && Wiresharks ().Count == 2 && Servers ().Length == 2);
+            StartNetworks1And3 (options);
 
             Assert.Equal (new [] { "1", "3" }, Servers ());
             Assert.Equal (new [] { @"-ni \.pipeSimSocket1" + optionArguments, @"-ni \.pipeSimSocket3" + optionArguments },
@@ -122,7 +118,7 @@ namespace IPSimMonitoring.Tests
         [Fact]
         public void Stop_AsksAndOnYesEndsThatNetworkOnly ()
         {
-            StartNetworks1And3 ();
+            StartNetworks1And3 (true);
             int wireshark1 = Wireshark (1);
 
             Answer (dialog => dialog.DialogResult = DialogResult.No);
@@ -141,7 +137,7 @@ namespace IPSimMonitoring.Tests
         [Fact]
         public void Close_WhileMonitoring_AsksAndOnYesEndsEveryNetwork ()
         {
-            StartNetworks1And3 ();
+            StartNetworks1And3 (true);
 
             Answer (dialog => dialog.DialogResult = DialogResult.No);
             form.Close ();
