@@ -132,6 +132,29 @@ namespace IPSimMonitoring.Tests
             Assert.False (Running (wireshark1));
             Assert.Equal (new [] { "3" }, Servers ());
             Assert.Equal (InProgress, Find<Label> ("lblStatus3").Text);
+
+            // Wireshark closed while the question is open
+            Answer (dialog =>
+            {
+                Process.GetProcessById (Wireshark (3)).Kill ();
+                WaitFor (() => Find<Label> ("lblStatus3").Text == NotStarted);
+                dialog.DialogResult = DialogResult.Yes;
+            });
+            Find<Button> ("btnStop3").PerformClick ();
+            Assert.Empty (Servers ());
+        }
+
+        [Fact]
+        public void WiresharkClosedAfterItsServerEnded_ResetsTheRow ()
+        {
+            StartNetworks1And3 (true);
+
+            Process.Start ("pkill", "-f \"SimSocketMonitoringServer.exe 1$\"").WaitForExit ();
+            WaitFor (() => Servers ().Length == 1);
+            Process.GetProcessById (Wireshark (1)).Kill ();
+            WaitFor (() => Find<Label> ("lblStatus1").Text == NotStarted);
+            Assert.True (Find<Button> ("btnRun1").Enabled);
+            Assert.Equal (InProgress, Find<Label> ("lblStatus3").Text);
         }
 
         [Fact]

@@ -119,7 +119,10 @@ namespace IPSimMonitoring
                 }));
 
                 wireshark.WaitForExit();
-                monitoring.Kill();
+                if (!monitoring.HasExited)
+                {
+                    monitoring.Kill();
+                }
                 try
                 {
                     btnStart.Invoke(new Action(() =>
@@ -235,7 +238,10 @@ namespace IPSimMonitoring
             {
                 Button btnStop = sender as Button;
                 int index = int.Parse (btnStop.Tag.ToString()) - 1;
-                _wireshark[index].Kill();
+                if (!_wireshark[index].HasExited)
+                {
+                    _wireshark[index].Kill();
+                }
             }
         }
 
